@@ -11,7 +11,7 @@ namespace EldaDex
 {
     sealed class RepairForm : Form
     {
-        const string ManifestUrl = "https://downloads.example/client-manifest.txt";
+        static readonly string ManifestUrl = System.Configuration.ConfigurationManager.AppSettings["ManifestUrl"] ?? "https://downloads.example/client-manifest.txt";
         readonly TextBox folder = new TextBox { Dock = DockStyle.Fill };
         readonly Button browse = new Button { Text = "Browse...", AutoSize = true };
         readonly Button scan = new Button { Text = "Scan all files", AutoSize = true };
