@@ -180,7 +180,7 @@ namespace LorleLio
         public bool DesktopShortcut, StartMenuShortcut, Launch;
     }
 
-    /// <summary>The installer's log file in the temp folder; Write is safe from any thread.</summary>
+    /// <summary>The installer's log file in the temp folder, new for each run; Write is safe from any thread.</summary>
     internal static class Log
     {
         static readonly object gate = new object();
@@ -191,7 +191,7 @@ namespace LorleLio
             try
             {
                 string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Config.SafeName(gameName) + "-installer.log");
-                File.AppendAllText(path, "");
+                File.WriteAllText(path, "");
                 Path = path;
             }
             catch (Exception) { Path = null; }
