@@ -62,7 +62,7 @@ namespace Tests
             {
                 byte[] a = Encoding.UTF8.GetBytes("alpha"), b = Encoding.UTF8.GetBytes("beta beta");
                 server.Files["/v1/a.txt"] = a;
-                server.Files["/v1/sub dir/b.txt"] = b;
+                server.Files["/v1/sub%20dir/b.txt"] = b;
                 server.Files["/v1/files.txt"] = Encoding.UTF8.GetBytes("GEMINI_FILES_V1\n" +
                     TestServer.Sha256(a) + "\t5\t" + Convert.ToBase64String(Encoding.UTF8.GetBytes("a.txt")) + "\n" +
                     TestServer.Sha256(b) + "\t9\t" + Convert.ToBase64String(Encoding.UTF8.GetBytes("sub dir/b.txt")) + "\n");
