@@ -10,26 +10,30 @@ set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 out=$(mkdir -p "${1:-/tmp/lorlelio-release}" && cd "${1:-/tmp/lorlelio-release}" && pwd)
 port=${PORT:-8731}
-rm -rf "$out/files" "$out/pkg" "$out/www"
-mkdir -p "$out/files" "$out/pkg/StarfallTales" "$out/www/client"
+# An earlier build is served as it is, so that a download cut off by a restart can resume;
+# delete the folder to build anew.
+if [ ! -f "$out/www/starfall-tales.zip" ]; then
+  rm -rf "$out/files" "$out/pkg" "$out/www"
+  mkdir -p "$out/files" "$out/pkg/StarfallTales" "$out/www/client"
 
-dotnet build "$here/StandInGame/StandInGame.csproj" -nologo -v q -o "$out/game" >/dev/null
-cp -r "$here/sample-release/." "$out/files/"
-cp "$out/game/StandInGame.exe" "$out/files/StarfallTales.exe"
-# A larger data file, so that progress, speed, cancel and resume can be watched.
-head -c 25165824 /dev/urandom > "$out/files/data/music.pak"
+  dotnet build "$here/StandInGame/StandInGame.csproj" -nologo -v q -o "$out/game" >/dev/null
+  cp -r "$here/sample-release/." "$out/files/"
+  cp "$out/game/StandInGame.exe" "$out/files/StarfallTales.exe"
+  # A larger data file, so that progress, speed, cancel and resume can be watched.
+  head -c 25165824 /dev/urandom > "$out/files/data/music.pak"
 
-cp -r "$out/files/." "$out/pkg/StarfallTales/"
-(cd "$out/pkg" && python3 -m zipfile -c "$out/www/starfall-tales.zip" StarfallTales)
+  cp -r "$out/files/." "$out/pkg/StarfallTales/"
+  (cd "$out/pkg" && python3 -m zipfile -c "$out/www/starfall-tales.zip" StarfallTales)
 
-cp -r "$out/files/." "$out/www/client/"
-{
-  echo GEMINI_FILES_V1
-  cd "$out/files"
-  find . -type f | sed 's|^\./||' | sort | while IFS= read -r f; do
-    printf '%s\t%s\t%s\n' "$(sha256sum "$f" | cut -d' ' -f1)" "$(stat -c %s "$f")" "$(printf %s "$f" | base64 -w0)"
-  done
-} > "$out/www/client/client-manifest.txt"
+  cp -r "$out/files/." "$out/www/client/"
+  {
+    echo GEMINI_FILES_V1
+    cd "$out/files"
+    find . -type f | sed 's|^\./||' | sort | while IFS= read -r f; do
+      printf '%s\t%s\t%s\n' "$(sha256sum "$f" | cut -d' ' -f1)" "$(stat -c %s "$f")" "$(printf %s "$f" | base64 -w0)"
+    done
+  } > "$out/www/client/client-manifest.txt"
+fi
 
 cat > "$out/nginx.conf" <<CONF
 daemon off;
