@@ -44,6 +44,17 @@ namespace Tests
                 "RegisterUninstaller=false\nLaunchAfterInstall=true\n[Package]\nUrl=" + server.Url + "game.zip\n");
         }
 
+        /// <summary>A blank capture is all one colour; a drawn window is not.</summary>
+        static void AssertNotOneColour(Image image)
+        {
+            Bitmap bitmap = (Bitmap)image;
+            Color first = bitmap.GetPixel(0, 0);
+            for (int y = 0; y < bitmap.Height; y++)
+                for (int x = 0; x < bitmap.Width; x++)
+                    if (bitmap.GetPixel(x, y) != first) return;
+            Assert.Fail("the picture is all one colour");
+        }
+
         [Fact]
         public void SnapshotWritesSixPagesOfTheWindowsSize()
         {
@@ -55,6 +66,7 @@ namespace Tests
                 {
                     Assert.Equal(System.Drawing.Imaging.ImageFormat.Png.Guid, page.RawFormat.Guid);
                     Assert.Equal(new Size(1000, 620), page.Size);
+                    AssertNotOneColour(page);
                 }
         }
 
@@ -97,7 +109,11 @@ namespace Tests
         {
             string png = Path.Combine(TestServer.TempFolder(), "eldadex.png");
             Assert.Equal(0, Run("EldaDex.exe", "--snapshot \"" + png + "\""));
-            using (Image image = Image.FromFile(png)) Assert.Equal(new Size(980, 650), image.Size);
+            using (Image image = Image.FromFile(png))
+            {
+                Assert.Equal(new Size(980, 650), image.Size);
+                AssertNotOneColour(image);
+            }
         }
     }
 }

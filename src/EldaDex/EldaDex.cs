@@ -301,12 +301,12 @@ namespace EldaDex
             Application.SetCompatibleTextRenderingDefault(false);
             using (RepairForm form = new RepairForm())
             {
-                // With --snapshot and an output path, the form is drawn once to an image file and
-                // closed without running the message loop.
+                // With --snapshot and an output path, the shown form is painted once, copied from the
+                // screen to an image file and closed without running the message loop.
                 if (args.Length == 2 && args[0] == "--snapshot")
                 {
-                    form.Show(); Application.DoEvents();
-                    using (Bitmap bitmap = new Bitmap(form.Width, form.Height)) { form.DrawToBitmap(bitmap, new Rectangle(Point.Empty, form.Size)); bitmap.Save(args[1]); }
+                    form.Show(); form.Refresh(); Application.DoEvents();
+                    using (Bitmap bitmap = new Bitmap(form.Width, form.Height)) { using (Graphics g = Graphics.FromImage(bitmap)) g.CopyFromScreen(form.Location, Point.Empty, form.Size); bitmap.Save(args[1]); }
                     form.Close();
                 }
                 else Application.Run(form);
