@@ -2,7 +2,10 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using LorleLio;
 using Xunit;
 
@@ -68,6 +71,17 @@ namespace Tests
                     Assert.Equal(new Size(1000, 620), page.Size);
                     AssertNotOneColour(page);
                 }
+
+            // A default folder that exists but cannot be read; root reads every folder unless it drops that right.
+            string locked = Path.Combine(dir, "locked");
+            Directory.CreateDirectory(Path.Combine(locked, "game"));
+            Process.Start("chmod", "000 \"" + locked + "\"").WaitForExit();
+            string config = TestServer.ConfigFile("[Game]\nName=Locked Test\n[Install]\nDefaultFolder=" + locked + "\n");
+            using (Process p = Process.Start("setpriv", "--bounding-set=-dac_override,-dac_read_search mono \"" +
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LorleLio.exe") + "\" --config \"" + config + "\" --snapshot \"" + locked + "-pages\""))
+                Assert.True(p.WaitForExit(120000));
+            using (Image page = Image.FromFile(Path.Combine(locked + "-pages", "page-3-location.png")))
+                AssertNotOneColour(page);
         }
 
         [Fact]
@@ -102,6 +116,37 @@ namespace Tests
             Assert.False(File.Exists(Shortcuts.DesktopPath(name)));
             Assert.False(File.Exists(Path.Combine(folder, "played.log")));
             Directory.Delete(menu, true);
+        }
+
+        /// <summary>Pumps the window's messages, which run its timer, until the condition holds.</summary>
+        static void Pump(Func<bool> done)
+        {
+            for (int i = 0; i < 600 && !done(); i++) { Application.DoEvents(); Thread.Sleep(50); }
+            Assert.True(done(), "the window did not get there");
+        }
+
+        [Fact]
+        public void BackAfterAFailedInstallInstallsIntoTheNewlyChosenFolder()
+        {
+            string first = TestServer.TempFolder(), second = TestServer.TempFolder();
+            using (TestServer server = new TestServer())
+            using (InstallerForm form = new InstallerForm(Config.Load(TestServer.ConfigFile("[Game]\nName=Back Test\n[Install]\n" +
+                "StripTopFolder=true\nRegisterUninstaller=false\n[Package]\nUrl=" + server.Url + "game.zip\n")), false))
+            {
+                GlowButton next = form.Controls.OfType<GlowButton>().First(b => b.Text == "INSTALL NOW");
+                form.Show();
+                form.StartJob(new InstallOptions { Folder = first });
+                Pump(() => next.Text == "RETRY");
+                typeof(InstallerForm).GetMethod("OnBack", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                TextBox box = form.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<TextBox>()).Single();
+                box.Text = second;
+                server.Files["/game.zip"] = TestServer.Zip("Game/a.txt", "a");
+                typeof(InstallerForm).GetMethod("OnNext", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                Pump(() => next.Text == "PLAY NOW");
+                Assert.Equal(second, box.Text);
+            }
+            Assert.True(File.Exists(Path.Combine(second, "a.txt")));
+            Assert.False(File.Exists(Path.Combine(first, "a.txt")));
         }
 
         [Fact]

@@ -444,8 +444,9 @@ namespace LorleLio
         public void BeginInstall()
         {
             string folder = pathBox.Text.Trim();
-            // A retry reuses the failed job's folder rather than whatever is now in the box.
-            if (job != null && job.Failed) folder = job.Options.Folder;
+            // A retry reuses the failed job's folder rather than whatever is now in the box. After
+            // BACK the Location page is showing, and the box's folder is used.
+            if (page == Page.Install && job != null && job.Failed) folder = job.Options.Folder;
             try
             {
                 // GetFullPath throws on illegal characters. Relative input resolves against the
@@ -550,8 +551,9 @@ namespace LorleLio
         {
             try
             {
-                // The folder is quoted to survive spaces. Each flag is passed as 0 or 1.
-                string args = "--resume \"" + folder + "\" --desktop " + (desktopCheck.Checked ? 1 : 0) +
+                // The folder is quoted to survive spaces, and a trailing backslash is doubled so it
+                // does not escape the closing quote. Each flag is passed as 0 or 1.
+                string args = "--resume \"" + folder + (folder.EndsWith("\\") ? "\\" : "") + "\" --desktop " + (desktopCheck.Checked ? 1 : 0) +
                               " --startmenu " + (startMenuCheck.Checked ? 1 : 0) +
                               " --launch " + (launchCheck.Checked ? 1 : 0);
                 ProcessStartInfo info = new ProcessStartInfo(Application.ExecutablePath, args);
@@ -1137,9 +1139,12 @@ namespace LorleLio
                 using (SolidBrush b = new SolidBrush(Theme.Muted)) g.DrawString(need, small, b, c.X, y);
                 using (SolidBrush b = new SolidBrush(shortOfSpace ? Theme.Danger : Theme.Success)) g.DrawString(have, small, b, c.X + S(220), y);
 
-                // This runs on every paint. Directory.GetFileSystemEntries on a folder that exists
-                // but cannot be read would throw here.
-                if (Directory.Exists(folder) && Directory.GetFileSystemEntries(folder).Length > 0)
+                // This runs on every paint. A folder that exists but cannot be read makes
+                // Directory.GetFileSystemEntries throw, and it then counts as empty.
+                bool occupied = false;
+                try { occupied = Directory.Exists(folder) && Directory.GetFileSystemEntries(folder).Length > 0; }
+                catch { }
+                if (occupied)
                 {
                     using (SolidBrush b = new SolidBrush(Theme.Muted))
                         g.DrawString("The folder already exists - existing files with the same name will be replaced.",
@@ -1200,12 +1205,12 @@ namespace LorleLio
                     int rows = Math.Max(1, (log.Height - S(20)) / lh);
                     string[] lines = job.RecentLog(rows);
                     using (Font f = new Font("Consolas", 8.5f)) using (SolidBrush b = new SolidBrush(Theme.Muted))
+                    using (StringFormat sf = new StringFormat { FormatFlags = StringFormatFlags.NoWrap, Trimming = StringTrimming.EllipsisCharacter })
                     {
                         int ty = log.Y + S(10);
                         foreach (string ln in lines)
                         {
-                            g.DrawString(ln, f, b, new RectangleF(log.X + S(14), ty, log.Width - S(28), lh),
-                                new StringFormat { FormatFlags = StringFormatFlags.NoWrap, Trimming = StringTrimming.EllipsisCharacter });
+                            g.DrawString(ln, f, b, new RectangleF(log.X + S(14), ty, log.Width - S(28), lh), sf);
                             ty += lh;
                         }
                     }

@@ -94,11 +94,15 @@ namespace LorleLio
                 Name = "client file list",
                 Url = manifestUrl + (manifestUrl.Contains("?") ? "&" : "?") +
                     "check=" + Guid.NewGuid().ToString("N") }, manifest);
-            // Checked after the download, so up to this size is still written to disk.
-            if (new FileInfo(manifest).Length > 16 * 1024 * 1024)
-                throw new InvalidDataException("Manifest is too large.");
-            List<Entry> entries = Parse(File.ReadAllText(manifest, Encoding.UTF8), root);
-            File.Delete(manifest);
+            List<Entry> entries;
+            try
+            {
+                // Checked after the download, so up to this size is still written to disk.
+                if (new FileInfo(manifest).Length > 16 * 1024 * 1024)
+                    throw new InvalidDataException("Manifest is too large.");
+                entries = Parse(File.ReadAllText(manifest, Encoding.UTF8), root);
+            }
+            finally { File.Delete(manifest); }
             InstallEntries(u, entries, root, cache, cancelled, phase, detail, progress, log);
         }
 
