@@ -1,9 +1,3 @@
-using System.Windows.Forms;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Security.Principal;
-
 namespace LorleLio
 {
     /// <summary>
