@@ -230,12 +230,12 @@ namespace EldaDex
                 try
                 {
                     string manifest = Path.Combine(directory, "manifest.txt");
-                    LorleLio.Downloader identifier = new LorleLio.Downloader();
-                    identifier.IsCancelled = delegate { return cancelled; };
-                    identifier.Status = delegate(string s) { Report(s, 0); };
+                    LorleLio.Downloader downloader = new LorleLio.Downloader();
+                    downloader.IsCancelled = delegate { return cancelled; };
+                    downloader.Status = delegate(string s) { Report(s, 0); };
                     // A fresh query value on each request keeps any cache from returning an older
                     // file list.
-                    identifier.Download(new LorleLio.PackageInfo { Name = "cloud file list", Url = ManifestUrl + "?check=" + Guid.NewGuid().ToString("N") }, manifest);
+                    downloader.Download(new LorleLio.PackageInfo { Name = "cloud file list", Url = ManifestUrl + "?check=" + Guid.NewGuid().ToString("N") }, manifest);
                     // The manifest is read whole into memory, so files over 16 MiB are rejected
                     // before parsing.
                     if (new FileInfo(manifest).Length > 16777216L) throw new InvalidDataException("Manifest too large.");
