@@ -13,7 +13,7 @@ namespace LorleLio
     internal sealed class InstallerForm : Form
     {
         private readonly Config cfg;
-        private readonly float s;
+        private readonly float scale;
         private Page page = Page.Welcome;
         private Image logo;
         private Image background;
@@ -72,7 +72,7 @@ namespace LorleLio
                 // The scale factor comes from the horizontal DPI at construction and is never
                 // updated. Moving the window to a monitor with a different DPI keeps the old
                 // factor.
-                s = g.DpiX / 96f;
+                scale = g.DpiX / 96f;
             }
 
             Text = cfg.WindowTitle;
@@ -159,8 +159,8 @@ namespace LorleLio
 
         // ----- layout ------------------------------------------------------
 
-        private int S(int v) { return (int)Math.Round(v * s); }
-        private float Sf(float v) { return v * s; }
+        private int S(int v) { return (int)Math.Round(v * scale); }
+        private float Sf(float v) { return v * scale; }
 
         /// <summary>Removes the transparent margin PNGs are usually shipped with so the
         /// logo can be placed precisely. Whitespace would otherwise shrink the apparent
@@ -186,7 +186,7 @@ namespace LorleLio
                             // Each row is copied out separately because Stride can exceed Width*4
                             // or be negative. The offset is computed in 64 bits so it does not
                             // overflow on tall images.
-                            System.Runtime.InteropServices.Marshal.Copy(new IntPtr(data.Scan0.ToInt64() + y * (long)stride), row, 0, stride);
+                            Marshal.Copy(new IntPtr(data.Scan0.ToInt64() + y * (long)stride), row, 0, stride);
                             for (int x = 0; x < bmp.Width; x++)
                             {
                                 // Byte 3 of each 32bpp ARGB pixel is alpha. Pixels with alpha 12
@@ -1087,12 +1087,9 @@ namespace LorleLio
             {
                 // Footer banner inside the content area so it clears the installer's
                 // Back/Next bottom bar at every window size.
-                int rw = c.Width, rh = S(40);
                 // The banner is pinned 44 units above the content bottom and can overlap the
                 // feature list if that runs long.
-                int ry = c.Bottom - S(44);
-                int rx = c.X;
-                Rectangle req = new Rectangle(rx, ry, rw, rh);
+                Rectangle req = new Rectangle(c.X, c.Bottom - S(44), c.Width, S(40));
                 using (GraphicsPath gp = Theme.RoundRect(new RectangleF(req.X, req.Y, req.Width, req.Height), 6))
                 {
                     using (SolidBrush b = new SolidBrush(Theme.Alpha(Color.White, 12))) g.FillPath(b, gp);
@@ -1250,8 +1247,7 @@ namespace LorleLio
             using (SolidBrush m = new SolidBrush(Theme.Muted))
             {
                 g.DrawString("Installed to", f, m, tx, y + S(4));
-                string folder = InstallFolder;
-                g.DrawString(folder, f, b, new RectangleF(tx, y + S(24), c.Right - tx, S(40)));
+                g.DrawString(InstallFolder, f, b, new RectangleF(tx, y + S(24), c.Right - tx, S(40)));
 
                 int ty = y + r * 2 + S(30);
                 List<string> notes = new List<string>();
@@ -1334,7 +1330,7 @@ namespace LorleLio
                     using (Graphics g = Graphics.FromImage(bmp))
                         g.CopyFromScreen(Location, Point.Empty, Size);
                     bmp.Save(Path.Combine(dir, "page-" + ((int)p + 1) + "-" + p.ToString().ToLowerInvariant() + ".png"),
-                        System.Drawing.Imaging.ImageFormat.Png);
+                        ImageFormat.Png);
                 }
             }
             // The fake job is cleared so nothing later treats it as a real install.
